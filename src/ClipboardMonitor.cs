@@ -220,7 +220,8 @@ namespace CtrlCTip
             if (_disposed) { return; }
             _disposed = true;
             if (_registered) { try { Native.RemoveClipboardFormatListener(Handle); } catch (Exception) { } _registered = false; }
-            if (Handle != IntPtr.Zero) { DestroyHandle(); }
+            // Mono's DestroyHandle throws for a window that belongs to no control.
+            if (Handle != IntPtr.Zero) { try { DestroyHandle(); } catch (InvalidCastException) { } }
         }
     }
 }

@@ -106,7 +106,9 @@ namespace CtrlCTip
             if (dispatcher != null)
                 try { dispatcher.BeginInvoke(new Action(Application.ExitThread)); }
                 catch (InvalidOperationException) { }
-            _thread.Join();
+            // Mono posts the quit of a loop without a form to the first UI thread, so this loop
+            // may not end; the wait is bounded and the thread is a background thread.
+            _thread.Join(1000);
         }
     }
 }
