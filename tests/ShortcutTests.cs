@@ -14,7 +14,6 @@ namespace CtrlCTip.Tests
             using (TestApp app = new TestApp(new AppConfig()))
             {
                 TestApp.Copy("hello");
-                Assert.True(TestApp.Until(delegate { return app.Store.Entries().Length == 1; }));
                 app.Key(Keys.LControlKey, false);
                 app.Key(Keys.V, false);
                 app.Key(Keys.V, true);
@@ -42,14 +41,17 @@ namespace CtrlCTip.Tests
             }
         }
 
-        private static TestApp OpenPicker(params string[] copies)
+        /// <summary>
+        /// Stores the texts as the recorder does, then holds Ctrl+V until the picker opens.
+        /// </summary>
+        private static TestApp OpenPicker(params string[] texts)
         {
             TestApp app = new TestApp(new AppConfig());
-            foreach (string text in copies)
+            foreach (string text in texts)
             {
-                int count = app.Store.Entries().Length;
-                TestApp.Copy(text);
-                Assert.True(TestApp.Until(delegate { return app.Store.Entries().Length == count + 1; }));
+                byte[] payload;
+                HistoryEntry entry = HistoryEntry.Capture(new DataObject(DataFormats.UnicodeText, text), out payload);
+                app.Store.Add(entry, payload);
             }
             app.Key(Keys.LControlKey, false);
             app.Key(Keys.V, false);

@@ -9,9 +9,22 @@ using System.Threading;
 using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Xunit.TestCollectionOrderer("CtrlCTip.Tests.CopiesFirst", "Program.Tests")]
 
 namespace CtrlCTip.Tests
 {
+    /// <summary>
+    /// Once Mono has put a DataObject with a stream format on the clipboard, as a history paste
+    /// does, it fails to read another program's copy; the tests of copies run before the others.
+    /// </summary>
+    public sealed class CopiesFirst : Xunit.ITestCollectionOrderer
+    {
+        public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections)
+        {
+            return collections.OrderBy(collection => collection.DisplayName.Contains("ClipboardJobTests") ? 0 : 1);
+        }
+    }
+
     /// <summary>
     /// The program's parts joined as Program.Main joins them, on one thread with its own message
     /// loop for the whole run, beside a target window whose text box has the focus. The user's keys and mouse go in
