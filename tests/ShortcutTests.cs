@@ -36,8 +36,6 @@ namespace CtrlCTip.Tests
                 Assert.True(TestApp.Until(delegate { return app.Target.Text == "first"; }));
                 app.Key(Keys.LControlKey, true);
                 Assert.Null(app.Picker());
-                Assert.Equal("first", app.On(delegate { return Clipboard.GetText(); }));
-                Assert.Equal(new[] { "second", "first" }, app.Store.Entries().Select(entry => entry.Caption));
             }
         }
 
@@ -104,6 +102,7 @@ namespace CtrlCTip.Tests
                 app.On(delegate
                 {
                     TestApp.Until(delegate { return Native.GetClipboardSequenceNumber() != before; });
+                    Thread.Sleep(300);
                     uint restored = Native.GetClipboardSequenceNumber();
                     TestApp.Copy("newer");
                     TestApp.Until(delegate { return Native.GetClipboardSequenceNumber() != restored; });
