@@ -76,11 +76,12 @@ namespace CtrlCTip.Tests
             Assert.NotNull(entries[2].Thumbnail);
             TestApp.OnHost(delegate
             {
-                entries[0].Restore();
-                Assert.Equal("some   text", Clipboard.GetText());
-                Assert.True(Clipboard.ContainsData(HistoryEntry.ReplayFormat));
+                // Files first: Mono also hands a restored text to GTK, which then may own the clipboard.
                 entries[1].Restore();
                 Assert.Equal(files, Clipboard.GetData(DataFormats.FileDrop));
+                Assert.True(Clipboard.ContainsData(HistoryEntry.ReplayFormat));
+                entries[0].Restore();
+                Assert.Equal("some   text", Clipboard.GetText());
             });
         }
 
