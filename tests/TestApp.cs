@@ -9,19 +9,20 @@ using System.Threading;
 using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-[assembly: Xunit.TestCollectionOrderer("CtrlCTip.Tests.CopiesFirst", "Program.Tests")]
+[assembly: Xunit.TestCollectionOrderer("CtrlCTip.Tests.ByName", "Program.Tests")]
 
 namespace CtrlCTip.Tests
 {
     /// <summary>
     /// Once Mono has put a DataObject with a stream format on the clipboard, as a history paste
-    /// does, it fails to read another program's copy; the tests of copies run before the others.
+    /// does, it fails to read another program's copy; and a restored text passes to GTK, which may
+    /// take the clipboard later. So the classes run by name: copies, then the rules, then pastes.
     /// </summary>
-    public sealed class CopiesFirst : Xunit.ITestCollectionOrderer
+    public sealed class ByName : Xunit.ITestCollectionOrderer
     {
         public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections)
         {
-            return collections.OrderBy(collection => collection.DisplayName.Contains("ClipboardJobTests") ? 0 : 1);
+            return collections.OrderBy(collection => collection.DisplayName, StringComparer.Ordinal);
         }
     }
 
