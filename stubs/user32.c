@@ -28,7 +28,7 @@ typedef struct { DWORD type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
 
 enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, LLKHF_INJECTED = 0x10, LLKHF_UP = 0x80, KEYEVENTF_KEYUP = 2,
        WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_CLIPBOARDUPDATE = 0x31D, WM_MOUSEWHEEL = 0x20A,
-       SWP_NOSIZE = 1, SWP_NOMOVE = 2, SWP_NOZORDER = 4, SWP_SHOWWINDOW = 0x40, MAX = 32 };
+       SWP_NOSIZE = 1, SWP_NOMOVE = 2, SWP_NOZORDER = 4, MAX = 32 };
 
 /* One connection of our own, used under this lock by the watcher thread and every call. */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;

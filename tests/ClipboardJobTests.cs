@@ -52,7 +52,7 @@ namespace CtrlCTip.Tests
         public void IgnoredProcessGetsNeitherToastNorEntry()
         {
             using (TestApp app = new TestApp(new AppConfig { IgnoreProcesses = new[] { "xclip" } }))
-            using (Process xclip = TestApp.Copy("from an ignored process", null, true))
+            using (Process xclip = TestApp.Copy("from an ignored process", true))
             {
                 Assert.False(TestApp.Until(delegate { return app.Toast() != null || app.Store.Entries().Length > 0; }, 1000));
                 xclip.Kill();

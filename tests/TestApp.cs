@@ -136,9 +136,9 @@ namespace CtrlCTip.Tests
         /// Copies text with xclip, another X client; quiet keeps it in the foreground, so its
         /// process stays alive while it owns the clipboard.
         /// </summary>
-        internal static Process Copy(string text, string target = null, bool quiet = false)
+        internal static Process Copy(string text, bool quiet = false)
         {
-            Process xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard" + (quiet ? " -quiet" : "") + (target == null ? "" : " -t " + target))
+            Process xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard" + (quiet ? " -quiet" : ""))
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
             xclip.StandardInput.Write(text);
             xclip.StandardInput.Close();
