@@ -125,7 +125,11 @@ namespace CtrlCTip.Tests
             return On(delegate { return (HistoryPicker)typeof(HistoryShortcut).GetField("_picker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Shortcut); });
         }
 
-        internal static bool Until(Func<bool> condition, int milliseconds = 5000)
+        /// <summary>
+        /// Polls until the condition holds. Mono's clipboard can stall a thread for about 90 s when
+        /// several threads read it at once (README), so a wait for something to happen is long.
+        /// </summary>
+        internal static bool Until(Func<bool> condition, int milliseconds = 120000)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!condition()) { if (clock.ElapsedMilliseconds > milliseconds) return false; Thread.Sleep(20); }
