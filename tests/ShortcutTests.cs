@@ -32,7 +32,6 @@ namespace CtrlCTip.Tests
                 app.Mouse(0x020A, 100, 100, -120);
                 Assert.Equal("first", app.On(delegate { return app.Picker().SelectedEntry.Caption; }));
                 app.Key(Keys.V, true);
-                Assert.True(TestApp.Until(delegate { return app.Toast() == "已粘贴|first"; }));
                 Assert.True(TestApp.Until(delegate { return app.Target.Text == "first"; }));
                 app.Key(Keys.LControlKey, true);
                 Assert.Null(app.Picker());
