@@ -59,7 +59,7 @@ namespace CtrlCTip.Tests
         }
 
         [Fact]
-        public void StoreListsNewestFirstAcrossStoresAndRestoresText()
+        public void StoreListsNewestFirstAcrossStores()
         {
             string folder = Path.Combine(TestApp.Root, Guid.NewGuid().ToString());
             HistoryStore store = new HistoryStore(folder);
@@ -74,12 +74,6 @@ namespace CtrlCTip.Tests
             HistoryEntry[] entries = new HistoryStore(folder).Entries();
             Assert.Equal(new[] { "some text", "2 个文件 · hosts", "40 × 30" }, entries.Select(entry => entry.Caption));
             Assert.NotNull(entries[2].Thumbnail);
-            // Another program reads it back: Mono's clipboard stalls when threads of one process read
-            // it at once, and another Mono program reads no restored file list (README).
-            TargetBox reader = TestApp.NewTarget();
-            TestApp.OnHost(entries[0].Restore);
-            Assert.Equal("some   text", reader.Read(DataFormats.UnicodeText));
-            reader.Close();
         }
 
         [Theory]

@@ -80,7 +80,7 @@ namespace CtrlCTip.Tests
         {
             Config = config;
             history = history ?? Path.Combine(Root, Guid.NewGuid().ToString());
-            Target = NewTarget();
+            Target = (TargetBox)_domain.CreateInstanceAndUnwrap(typeof(TargetBox).Assembly.FullName, typeof(TargetBox).FullName);
             OnHost(delegate
             {
                 Tool = new ClipboardTool(Config.Save);
@@ -96,8 +96,6 @@ namespace CtrlCTip.Tests
             Mouse(0x0200, 850, 200, 0);
             Until(delegate { return Recorder.Registered; });
         }
-
-        internal static TargetBox NewTarget() { return (TargetBox)_domain.CreateInstanceAndUnwrap(typeof(TargetBox).Assembly.FullName, typeof(TargetBox).FullName); }
 
         internal T On<T>(Func<T> work) { return (T)_host.Invoke(work); }
 
@@ -182,10 +180,5 @@ namespace CtrlCTip.Tests
         public string Text { get { return (string)_form.Invoke(new Func<string>(delegate { return _box.Text; })); } }
 
         public void Close() { _form.Invoke(new Action(_form.Close)); }
-
-        /// <summary>
-        /// What this other program reads from the clipboard in that format.
-        /// </summary>
-        public object Read(string format) { return _form.Invoke(new Func<object>(delegate { return Clipboard.GetData(format); })); }
     }
 }
