@@ -23,25 +23,10 @@ namespace CtrlCTip.Tests
             }
         }
 
-        [Fact]
-        public void HoldOpensPickerAndPastesChosenEntry()
-        {
-            using (TestApp app = OpenPicker("first", "second"))
-            {
-                Assert.Equal("second", app.On(delegate { return app.Picker().SelectedEntry.Caption; }));
-                app.Mouse(0x020A, 100, 100, -120);
-                Assert.Equal("first", app.On(delegate { return app.Picker().SelectedEntry.Caption; }));
-                app.Key(Keys.V, true);
-                Assert.True(TestApp.Until(delegate { return app.Target.Text == "first"; }));
-                app.Key(Keys.LControlKey, true);
-                Assert.Null(app.Picker());
-            }
-        }
-
         /// <summary>
         /// Stores the texts as the recorder does, then holds Ctrl+V until the picker opens.
         /// </summary>
-        private static TestApp OpenPicker(params string[] texts)
+        internal static TestApp OpenPicker(params string[] texts)
         {
             TestApp app = new TestApp(new AppConfig());
             foreach (string text in texts)
