@@ -16,7 +16,7 @@ namespace CtrlCTip.Tests
     /// <summary>
     /// Once Mono has put a DataObject with a stream format on the clipboard, as a history paste
     /// does, it fails to read another program's copy; and a restored text passes to GTK, which may
-    /// take the clipboard later. So the classes run by name: copies, then the rules, then pastes.
+    /// take the clipboard later. So the classes run by name: copies, the picker, rules, then pastes.
     /// </summary>
     public sealed class ByName : Xunit.ITestCollectionOrderer
     {
