@@ -105,7 +105,7 @@ namespace CtrlCTip
             // announced as a paste, or if the history-replay format is present.
             if (_disposed || !_config.Enabled || sequence != Native.GetClipboardSequenceNumber() ||
                 (_hasPasteSequence && sequence == _lastPasteSequence) ||
-                ClipboardReader.HasFormat("CtrlCTip.HistoryReplay")) { return; }
+                ClipboardReader.HasFormat(HistoryEntry.ReplayFormat)) { return; }
             if (_config.ShowPreview && ClipboardReader.IsContentExcludedFromMonitoring())
             { Logger.Debug("clipboard: content excluded by source app"); return; }
             ToastContent content;
