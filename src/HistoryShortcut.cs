@@ -166,7 +166,7 @@ namespace CtrlCTip
                 {
                     // Pastes only if the sequence still matches the restore, so a copy made in
                     // between is not pasted in its place.
-                    try { Control dispatcher = _dispatcher; Action paste = null; paste = new Action(() => { if (_disposed || Native.GetForegroundWindow() != target) return; if (sequence.HasValue && sequence.Value == Native.GetClipboardSequenceNumber()) PasteShortcut(target, entry); else _error("此条历史未能粘贴，请重试。"); }); dispatcher.BeginInvoke(paste); }
+                    try { _dispatcher.BeginInvoke(new Action(() => { if (_disposed || Native.GetForegroundWindow() != target) return; if (sequence.HasValue && sequence.Value == Native.GetClipboardSequenceNumber()) PasteShortcut(target, entry); else _error("此条历史未能粘贴，请重试。"); })); }
                     catch (InvalidOperationException) { }
                 });
             }));
