@@ -40,7 +40,7 @@ namespace CtrlCTip
         /// </summary>
         private readonly Hook _keyboard, _mouse;
         private readonly IntPtr _keyHook;
-        private IntPtr _wheelHook, _target;
+        private IntPtr _mouseHook, _target;
         private readonly Func<HistoryEntry[]> _entries;
         private readonly Action<HistoryEntry, IntPtr, Action<uint?>> _restore;
         private readonly Action<string> _error;
@@ -121,7 +121,7 @@ namespace CtrlCTip
             _picker = new HistoryPicker(_entries(), Commit);
             try { _picker.OpenAt(Cursor.Position); }
             catch (Win32Exception) { Cancel(); _error("历史窗口未能打开，请重试。"); return; }
-            _wheelHook = SetWindowsHookEx(WhMouseLl, _mouse, GetModuleHandle(null), 0); _timer.Interval = 100;
+            _mouseHook = SetWindowsHookEx(WhMouseLl, _mouse, GetModuleHandle(null), 0); _timer.Interval = 100;
         }
 
         private IntPtr OnMouse(int code, IntPtr msg, IntPtr data)
@@ -146,7 +146,7 @@ namespace CtrlCTip
         private void Cancel()
         {
             _cancelled = true; _timer.Stop();
-            if (_wheelHook != IntPtr.Zero) { UnhookWindowsHookEx(_wheelHook); _wheelHook = IntPtr.Zero; }
+            if (_mouseHook != IntPtr.Zero) { UnhookWindowsHookEx(_mouseHook); _mouseHook = IntPtr.Zero; }
             // Cleared before disposing so hook calls arriving meanwhile see no picker.
             if (_picker != null) { HistoryPicker picker = _picker; _picker = null; picker.Hide(); picker.Dispose(); }
         }
