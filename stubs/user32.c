@@ -66,7 +66,7 @@ static DWORD client_pid(Window window)
 
 /* Counts each write to CLIPBOARD and posts WM_CLIPBOARDUPDATE to the listeners, as Mono's driver
  * reads a posted message (shared/NOTES.md). Mono writes one DataObject as a burst of owners of
- * this process, part of it when its thread next reads events: such owners within 100 ms of the
+ * this process, part of it when its thread next reads events: such owners within 1000 ms of the
  * burst's first are one write. Called with the lock held. */
 static void drain(void)
 {
