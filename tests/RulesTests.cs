@@ -49,7 +49,7 @@ namespace CtrlCTip.Tests
             Assert.False(ClipboardReader.IsIgnoredProcess(null, "xclip", "xclip"));
         }
 
-        private static HistoryEntry Capture(DataObject data, HistoryStore store)
+        internal static HistoryEntry Capture(DataObject data, HistoryStore store)
         {
             byte[] payload;
             HistoryEntry entry = HistoryEntry.Capture(data, out payload);

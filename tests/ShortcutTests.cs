@@ -29,12 +29,7 @@ namespace CtrlCTip.Tests
         internal static TestApp OpenPicker(params string[] texts)
         {
             TestApp app = new TestApp(new AppConfig());
-            foreach (string text in texts)
-            {
-                byte[] payload;
-                HistoryEntry entry = HistoryEntry.Capture(new DataObject(DataFormats.UnicodeText, text), out payload);
-                app.Store.Add(entry, payload);
-            }
+            foreach (string text in texts) { RulesTests.Capture(new DataObject(DataFormats.UnicodeText, text), app.Store); }
             app.Key(Keys.LControlKey, false);
             app.Key(Keys.V, false);
             Assert.True(TestApp.Until(delegate { return app.Picker() != null; }));
